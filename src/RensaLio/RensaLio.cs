@@ -56,7 +56,7 @@ namespace RensaLio
 
 		}
         public DateTime ConvertFromUtcToLocal(DateTime utc) {
-            DateTime localTime = DateTime.UtcNow;
+            DateTime localTime = utc;
             try
             {
                 TimeZoneInfo cstZone =
