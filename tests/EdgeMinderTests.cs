@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using NinjaTrader.Data;
 using NinjaTrader.NinjaScript.DrawingTools;
 using NinjaTrader.NinjaScript.Indicators;
 using NinjaTrader.NinjaScript.Indicators.ZennoLor;
@@ -74,6 +76,27 @@ public class EdgeMinderTests
 		AssertZone(edge, "Support2Rect_", TuesdayBegin, TuesdayEnd, 5000.50);
 		Assert.Equal(new object[] { "Line", TuesdayBegin, 5001.00, TuesdayEnd, 5001.00 }, Anchors(edge.DrawObjects["Resist2"]));
 		Assert.Equal(new object[] { "Line", TuesdayBegin, 5000.50, TuesdayEnd, 5000.50 }, Anchors(edge.DrawObjects["Support2"]));
+	}
+
+	/// <summary>Monday's profile traded from 18:00 of day on, its last trade at last.</summary>
+	private static IEnumerable<string> Overnight(string day, string last)
+	{
+		return Monday.Take(8).Select(trade => day + " 18:0" + trade.Substring(15)).Concat(new[] { last + Monday[8].Substring(19) });
+	}
+
+	[Fact]
+	public void SessionsThatEndTheNextDayGatherTheirProfileAndProjectOverTheWeekend()
+	{
+		// Sessions of 18:00 to 17:00 the next day: Wednesday's runs past midnight, Thursday's ends on
+		// Friday's 16:59 bar, so the projection goes to the session that ends on Monday.
+		var chart = Markets.Chart(new TradingHours(new TimeSpan(18, 0, 0), new TimeSpan(17, 0, 0)),
+			Overnight("2026-03-04", "2026-03-05 01:13:30").Concat(Overnight("2026-03-05", "2026-03-06 16:58:30")).ToArray());
+		EdgeMinder edge = chart.AddWithoutLicence(new EdgeMinder());
+		chart.Run();
+
+		// Thursday's session opens at 5000.00, below support, so only its support is drawn.
+		AssertZone(edge, "Resist2Rect_", new DateTime(2026, 3, 5, 18, 0, 0), new DateTime(2026, 3, 6, 17, 0, 0), 5000.50);
+		AssertZone(edge, "Resist2Rect_", new DateTime(2026, 3, 8, 18, 0, 0), new DateTime(2026, 3, 9, 17, 0, 0), 5001.00);
 	}
 
 	[Fact]

@@ -1056,7 +1056,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
 
         private int GetNextSessionDay()
         {
-            var dayname = calculatedSessionBegin.ToString("dddd");
+            var dayname = calculatedSessionEnd.ToString("dddd", System.Globalization.CultureInfo.InvariantCulture);
             if (dayname == "Friday")
             {
                 return 3;
@@ -1066,7 +1066,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
 
         private int GetPrevSessionDay()
         {
-            var dayname = calculatedSessionBegin.ToString("dddd");
+            var dayname = calculatedSessionEnd.ToString("dddd", System.Globalization.CultureInfo.InvariantCulture);
             if (dayname == "Monday")
             {
                 return -3;
@@ -1128,10 +1128,13 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
                     calculate_levels();
                     // The session just closed is stored under the date of its
                     // calculatedSessionEnd, so this lookup must run before calculatedSessionEnd is
-                    // moved to the new session; it throws if add_ressup_to_dict skipped the store
-                    // because both levels were zero.
-                    support = levels[calculatedSessionEnd.ToString("yyyy/MM/dd")]["support"];
-                    resistance = levels[calculatedSessionEnd.ToString("yyyy/MM/dd")]["resistance"];
+                    // moved to the new session. When add_ressup_to_dict skipped the store because
+                    // both levels were zero, they stay zero.
+                    if (levels.ContainsKey(calculatedSessionEnd.ToString("yyyy/MM/dd")))
+                    {
+                        support = levels[calculatedSessionEnd.ToString("yyyy/MM/dd")]["support"];
+                        resistance = levels[calculatedSessionEnd.ToString("yyyy/MM/dd")]["resistance"];
+                    }
                     ignore_start_open = false;
                     calculatedSessionBegin = sessionIterator.ActualSessionBegin;
                     calculatedSessionEnd = sessionIterator.ActualSessionEnd;
@@ -1168,7 +1171,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
                                 log("time[0]: {0}, Placing sell line above: {1}", Time[0], resistance);
                                 // The shifted levels are written back under the prior session day,
                                 // which is one day earlier, or three days earlier when the session
-                                // begins on a Monday.
+                                // ends on a Monday.
                                 add_ressup_to_dict(calculatedSessionEnd.AddDays(GetPrevSessionDay()));
                             }
 
@@ -1218,10 +1221,9 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
             DateTime current_datetime = Bars.GetTime(CurrentBar);
             start_of_today = calculatedSessionBegin;
             DateTime sesEnd = calculatedSessionEnd;
-            // The session end is rebuilt on the begin's calendar date. For a session that starts
-            // in the evening and ends the next afternoon, this makes rangeEnd fall before
-            // rangeBegin, so no bars are gathered.
-            sesEnd = new DateTime(sesBegin.Year, sesBegin.Month, sesBegin.Day, sesEnd.Hour, sesEnd.Minute, 0);
+            // The session end is rebuilt to the minute on its own calendar date, so a session that
+            // starts in the evening and ends the next afternoon gathers its bars through the end.
+            sesEnd = new DateTime(sesEnd.Year, sesEnd.Month, sesEnd.Day, sesEnd.Hour, sesEnd.Minute, 0);
 
             DateTime rangeBegin = start_of_today.AddMinutes(1);
             DateTime rangeEnd = sesEnd;
