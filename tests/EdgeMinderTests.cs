@@ -76,6 +76,9 @@ public class EdgeMinderTests
 		AssertZone(edge, "Support2Rect_", TuesdayBegin, TuesdayEnd, 5000.50);
 		Assert.Equal(new object[] { "Line", TuesdayBegin, 5001.00, TuesdayEnd, 5001.00 }, Anchors(edge.DrawObjects["Resist2"]));
 		Assert.Equal(new object[] { "Line", TuesdayBegin, 5000.50, TuesdayEnd, 5000.50 }, Anchors(edge.DrawObjects["Support2"]));
+		// The plots behind BuyLine and SellLine carry the levels on the session's bars.
+		int last = edge.Bars.Count - 1;
+		Assert.Equal(new[] { 5001.00, 5000.50 }, new[] { edge.BuyLine.GetValueAt(last), edge.SellLine.GetValueAt(last) });
 	}
 
 	/// <summary>Monday's profile traded from 18:00 of day on, its last trade at last.</summary>

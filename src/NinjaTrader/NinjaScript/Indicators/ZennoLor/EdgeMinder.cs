@@ -692,9 +692,10 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
         /// </summary>
         private void draw_lines(DateTime start, DateTime end, bool reverse_supp, bool reverse_res)
         {
-            // This is the number of bars back to the session start. The plot values from that bar
-            // up to the current bar are filled with the level.
-            var atDaysStart = (CurrentBar - Bars.GetBar(start)) - 1;
+            // This is the number of bars back to the current session's start, since start may be a
+            // session end or a projected time. The plot values from that bar up to the current bar
+            // are filled with the level.
+            var atDaysStart = (CurrentBar - Bars.GetBar(calculatedSessionBegin)) - 1;
 
             if (reverse_supp == true)
             {
