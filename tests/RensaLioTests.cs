@@ -89,18 +89,18 @@ public class RensaLioTests
 		return line;
 	}
 
-	private static void Throw()
+	private static void Throw(ref int line)
 	{
-		throw new InvalidOperationException();
+		line = Line(); throw new InvalidOperationException();
 	}
 
 	[Fact]
-	public void LineNumberIsTheLineOfTheOutermostFrame()
+	public void LineNumberIsTheLineWhereTheExceptionWasThrown()
 	{
 		int expected = 0;
 		try
 		{
-			expected = Line(); Throw();
+			Throw(ref expected);
 		}
 		catch (Exception ex)
 		{

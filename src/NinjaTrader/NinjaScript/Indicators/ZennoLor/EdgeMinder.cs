@@ -980,7 +980,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
             var st = new System.Diagnostics.StackTrace(ex, true);
             // Takes the deepest frame, where the exception was thrown; the line number is 0 when
             // no symbols are available.
-            var frame = st.GetFrame(st.FrameCount - 1);
+            var frame = st.GetFrame(0);
             var line = frame.GetFileLineNumber();
             log("[" + line + "] " + ex);
         }
