@@ -373,10 +373,9 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
         {
             double rng = ((Bars.Instrument.MasterInstrument.TickSize >= 0.0010000) ? Bars.Instrument.MasterInstrument.TickSize : 0.0010);
 
-            // The keys are strings, so they sort as text rather than as numbers. Min and max come
-            // out right only while all prices have the same number of digits; for example, "10.5"
-            // sorts before "9.75".
-            IOrderedEnumerable<KeyValuePair<string, double>> sortedDict = from entry in d_prices orderby entry.Key select entry;
+            // The keys are strings, so they are sorted by the prices they hold, not as text, where
+            // "10.5" would sort before "9.75".
+            IOrderedEnumerable<KeyValuePair<string, double>> sortedDict = from entry in d_prices orderby Convert.ToDouble(entry.Key) select entry;
 
             KeyValuePair<string, double> x = sortedDict.First();
             min_price = Convert.ToDouble(x.Key);
@@ -387,7 +386,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
             double range = (max_price - min_price) / 2;
 
             // The plain point of control is the price with the highest total volume. On a tie, the
-            // price that sorts last as text is chosen.
+            // highest price is chosen.
             max_volume_price = Convert.ToDouble((sortedDict.OrderBy(_ => _.Value).Last()).Key);
 
             if (UseFrequentPoc == false)
@@ -731,7 +730,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
                 if (Time[0].CompareTo(calculatedSessionEnd.AddMinutes(-1)) == 0 && resistance != 0 && support != 0 && max_volume_price != 0)
                 {
                     Draw.Line(this, "Resist2", false, end, resistance, start, resistance, Plots[2].Brush, Plots[2].DashStyleHelper, 3);
-                    Draw.Line(this, "Support2", false, end, support, start, support, Plots[3].Brush, Plots[2].DashStyleHelper, 3);
+                    Draw.Line(this, "Support2", false, end, support, start, support, Plots[3].Brush, Plots[3].DashStyleHelper, 3);
 
                     for (int i = 0; i <= atDaysStart; i++)
                     {
