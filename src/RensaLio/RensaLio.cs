@@ -56,12 +56,11 @@ namespace RensaLio
 
 		}
         public DateTime ConvertFromUtcToLocal(DateTime utc) {
-            DateTime localTime = utc;
             try
             {
                 TimeZoneInfo cstZone =
                               TimeZoneInfo.FindSystemTimeZoneById("Central Standard Time");
-                DateTime cstTime = TimeZoneInfo.ConvertTimeFromUtc(localTime, cstZone);
+                DateTime cstTime = TimeZoneInfo.ConvertTimeFromUtc(utc, cstZone);
 
                 Console.WriteLine("The date and time are {0} {1}.",
                                   cstTime,

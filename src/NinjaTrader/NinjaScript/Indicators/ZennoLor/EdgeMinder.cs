@@ -383,8 +383,6 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
             KeyValuePair<string, double> y = sortedDict.Last();
             max_price = Convert.ToDouble(y.Key);
 
-            double range = (max_price - min_price) / 2;
-
             // The plain point of control is the price with the highest total volume. On a tie, the
             // highest price is chosen.
             max_volume_price = Convert.ToDouble((sortedDict.OrderBy(_ => _.Value).Last()).Key);
@@ -394,13 +392,6 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
                 log("Not using frequent PoC, returning max_volume_price: {0}", max_volume_price);
                 return max_volume_price;
             }
-
-            List<double> list_of_keys = new List<double>();
-            foreach (KeyValuePair<string, double> pair in sortedDict)
-            {
-                list_of_keys.Add(Convert.ToDouble(pair.Key));
-            }
-
 
             // Candidates are prices whose volume is at or above the 98th percentile of all
             // volumes, so at least one price always qualifies.
@@ -423,7 +414,6 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
             foreach (KeyValuePair<string, double> pair in new_sorted_dict)
             {
                 var i = Convert.ToDouble(pair.Key);
-                int accumulated_price_size = 1;
                 double temp_upper = 0;
                 double multiplier = rng;
                 int count = 0;
@@ -469,7 +459,6 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
                     }
                     count++;
                 }
-                double accumulated_price_volume = (pair.Value + temp_upper + temp_lower);
 
                 var time_between = (Bars.GetTime(CurrentBar) - d_price_times[i]);
                 if (time_between.CompareTo(max_time_between) < 0)
@@ -480,7 +469,6 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
 
                 }
             }
-            var x_value = d_prices[current_max_volume_price.ToString()];
             max_volume_price = current_max_volume_price;
             log("\tmin_price: " + min_price + " max_price: " + max_price + "\n\tmax_volume_price: " + current_max_volume_price + " with volume: " + current_max_volume);
             return current_max_volume_price;
@@ -518,14 +506,6 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
                 return;
             }
             var volume_to_use = new List<double>();
-            var actions = new List<double>();
-            foreach (KeyValuePair<string, int> pair in d_price_actions)
-            {
-                actions.Add((double)pair.Value);
-            }
-
-            var percentile_30 = RalritorMath.Percentile(actions, 0.300);
-
             IOrderedEnumerable<KeyValuePair<string, double>> sortedDict = from entry in d_prices orderby entry.Value select entry;
             foreach (KeyValuePair<string, double> pair in sortedDict)
             {
@@ -538,7 +518,6 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
             double max_price = 0;
             max_volume_price = get_max_volume_price(volume_to_use, out min_price, out max_price);
 
-            double max_vol = 0;
             // These starting values are overwritten at the end of the method and only matter if
             // the loop is left early.
             support = 99999999;
@@ -681,7 +660,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
 
         private void clear_drawing(string tag)
         {
-            this.RemoveDrawObject((tag));
+            this.RemoveDrawObject(tag);
         }
 
         /// <summary>
@@ -748,7 +727,6 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
             int barIdx = Bars.GetBar(time);
             if (Time[CurrentBar - barIdx] < time)
             {
-                TimeSpan span = time - Time[CurrentBar - barIdx];
                 int aggregationPeriod = 20;
                 barIdx = barIdx + aggregationPeriod;
             }
@@ -757,8 +735,6 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
 
         private bool within_first_bar()
         {
-            DateTime bardate = Bars.GetTime(Bars.Count - 1);
-
             var bar_difference = CurrentBar - Bars.GetBar(start_of_today);
             if (bar_difference < 0)
             {
@@ -1217,7 +1193,6 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
                 }
             }
 
-            DateTime sesBegin = calculatedSessionBegin;
             DateTime current_datetime = Bars.GetTime(CurrentBar);
             start_of_today = calculatedSessionBegin;
             DateTime sesEnd = calculatedSessionEnd;
