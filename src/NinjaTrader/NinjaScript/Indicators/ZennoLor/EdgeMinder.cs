@@ -47,7 +47,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
         private DateTime start_of_today;
         public int NewsBrush = 5;
         private string LevelsUrl;
-        private bool its_the_same_day_and_session_waiting_to_being = false;
+        private bool its_the_same_day_and_session_waiting_to_begin = false;
         private int BarTypeValue = 1;
         private string PubNubPublishKey = "YOUR_PUBNUB_PUBLISH_KEY";
         private string PubNubSubscribeKey = "YOUR_PUBNUB_SUBSCRIBE_KEY";
@@ -339,8 +339,8 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
             double max_vol = 0;
             total_volume += Bars.GetVolume(CurrentBar);
 
-            VolumetricBarsType volumetricbarstypeVolBarsType = (BarsArray[1].BarsType as VolumetricBarsType);
-            volumetricbarstypeVolBarsType.Volumes[CurrentBar].GetMaximumVolume(null, out max_vol);
+            VolumetricBarsType volBarsType = BarsArray[1].BarsType as VolumetricBarsType;
+            volBarsType.Volumes[CurrentBar].GetMaximumVolume(null, out max_vol);
 
             // Scans each price from the bar's high down to its low and keeps only prices that have
             // volume. Repeat hits add to the volume, count one more action and move the last-seen
@@ -348,7 +348,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
             for (double p = high; p >= low; p -= rng)
             {
                 p = Math.Round(p, 4);
-                double v = volumetricbarstypeVolBarsType.Volumes[CurrentBar].GetTotalVolumeForPrice(p);
+                double v = volBarsType.Volumes[CurrentBar].GetTotalVolumeForPrice(p);
                 if (v != 0)
                 {
                     if (d_prices.ContainsKey(p.ToString()))
@@ -532,7 +532,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
                 if (accumulated_volume <= percentage)
                 {
                     double one_above = 0.0, one_above_tick_size = 0.0, one_below_tick_size = 0.0, one_below = 0.0;
-                    double http_add_up = 0.0, http_add_down = 0.0;
+                    double two_above = 0.0, two_below = 0.0;
                     // The edges first skip past prices that have no volume, but they never move
                     // beyond the session's min or max.
                     while (temp_resistance < max_price && d_prices.ContainsKey(temp_resistance.ToString()) == false)
@@ -558,22 +558,22 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
                         one_below_tick_size = ((temp_support - TickSize >= min_price && d_prices.ContainsKey((temp_support - TickSize).ToString())) ? (d_prices[(temp_support - TickSize).ToString()]) : (0));
                     }
 
-                    http_add_up = one_above + one_above_tick_size;
-                    http_add_down = one_below + one_below_tick_size;
+                    two_above = one_above + one_above_tick_size;
+                    two_below = one_below + one_below_tick_size;
 
                     // This test is always true, since the edges are kept within the min and max by
                     // increase and decrease.
                     if ((temp_resistance <= max_price || temp_support >= min_price))
                     {
-                        if (http_add_up > http_add_down)
+                        if (two_above > two_below)
                         {
                             // When the upper edge is within one tick of the max, the volume below
                             // is taken instead so the loop can still make progress.
                             if (temp_resistance < max_price - TickSize)
                             {
-                                if (accumulated_volume + http_add_up <= percentage)
+                                if (accumulated_volume + two_above <= percentage)
                                 {
-                                    accumulated_volume += http_add_up;
+                                    accumulated_volume += two_above;
                                     temp_resistance = increase(temp_resistance, max_price);
                                     temp_resistance = increase(temp_resistance, max_price);
                                 }
@@ -603,13 +603,13 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
                                 }
                             }
                         }
-                        else if (http_add_down >= http_add_up)
+                        else if (two_below >= two_above)
                         {
                             if (temp_support > min_price + TickSize)
                             {
-                                if (accumulated_volume + http_add_down <= percentage)
+                                if (accumulated_volume + two_below <= percentage)
                                 {
-                                    accumulated_volume += http_add_down;
+                                    accumulated_volume += two_below;
                                     temp_support = decrease(temp_support, min_price);
                                     temp_support = decrease(temp_support, min_price);
                                 }
@@ -798,7 +798,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
             return s1.AddHours(4);
         }
 
-        private DateTime getCurrrentSessionEnd()
+        private DateTime getCurrentSessionEnd()
         {
             if (start3.CompareTo(sessionIterator.ActualSessionBegin) > 0
                 && end3.CompareTo(sessionIterator.ActualSessionEnd) <= 0)
@@ -1131,14 +1131,14 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
 
                         try
                         {
-                            double Support = get_anb_support() + rect_thickness;
-                            log("time[0]: {0},  CurrentDayOpen: {1}, CurrentDayHigh: {2}, EM_Support price: {3}, PrevDate: {4} PrevHigh: {5}", Time[0], CurrentDayOpen, CurrentDayHigh, Support, PrevOHLC_List[PrevOHLC_List.Count - 1].CurrDateTime, PrevOHLC_List[PrevOHLC_List.Count - 1].PrevHigh);
+                            double test_level = get_anb_support() + rect_thickness;
+                            log("time[0]: {0},  CurrentDayOpen: {1}, CurrentDayHigh: {2}, EM_Support price: {3}, PrevDate: {4} PrevHigh: {5}", Time[0], CurrentDayOpen, CurrentDayHigh, test_level, PrevOHLC_List[PrevOHLC_List.Count - 1].CurrDateTime, PrevOHLC_List[PrevOHLC_List.Count - 1].PrevHigh);
                             // A sell line is placed only when the open is more than 150 dollars
                             // above the support edge, above the prior high and above resistance.
                             // The old resistance becomes support and the new resistance sits 50
                             // dollars above the first bar's high. For example, with a point value
                             // of 50 and a high of 5000, the line is at 5001 plus rect_thickness.
-                            if (CurrentDayOpen > DollarsAbove(150, Support) && CurrentDayOpen > PrevOHLC_List[PrevOHLC_List.Count - 1].PrevHigh && CurrentDayOpen > resistance)
+                            if (CurrentDayOpen > DollarsAbove(150, test_level) && CurrentDayOpen > PrevOHLC_List[PrevOHLC_List.Count - 1].PrevHigh && CurrentDayOpen > resistance)
                             {
                                 sellline = DollarsAbove(50, CurrentDayHigh);
                                 support = resistance;
@@ -1153,12 +1153,12 @@ namespace NinjaTrader.NinjaScript.Indicators.ZennoLor {
 
                             // The test level is taken again after a possible upward move, so the
                             // downward check uses the levels as they stand at this point.
-                            Support = get_anb_resistance() - rect_thickness;
-                            log("time[0]: {0}, CurrentDayOpen: {1}, CurrentDayHigh: {2}, EM_Resitance price: {3}, PrevDate: {4} PrevLow: {5}", Time[0], CurrentDayOpen, CurrentDayHigh, Support, PrevOHLC_List[PrevOHLC_List.Count - 1].CurrDateTime, PrevOHLC_List[PrevOHLC_List.Count - 1].PrevLow);
+                            test_level = get_anb_resistance() - rect_thickness;
+                            log("time[0]: {0}, CurrentDayOpen: {1}, CurrentDayHigh: {2}, EM_Resitance price: {3}, PrevDate: {4} PrevLow: {5}", Time[0], CurrentDayOpen, CurrentDayHigh, test_level, PrevOHLC_List[PrevOHLC_List.Count - 1].CurrDateTime, PrevOHLC_List[PrevOHLC_List.Count - 1].PrevLow);
                             // This mirrors the upward case: an open far below support and the
                             // prior low makes the old support the new resistance and puts support
                             // 50 dollars below the first bar's low.
-                            if (CurrentDayOpen < DollarsBelow(150, Support) && CurrentDayOpen < PrevOHLC_List[PrevOHLC_List.Count - 1].PrevLow && CurrentDayOpen < support)
+                            if (CurrentDayOpen < DollarsBelow(150, test_level) && CurrentDayOpen < PrevOHLC_List[PrevOHLC_List.Count - 1].PrevLow && CurrentDayOpen < support)
                             {
                                 buyline = DollarsBelow(50, CurrentDayLow);
                                 resistance = support;
